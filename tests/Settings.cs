@@ -1,0 +1,4 @@
+using Xunit;
+
+// The registry, the current folder and the environment are the whole process's.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
