@@ -298,7 +298,10 @@ namespace QuaneVia
         /// <returns></returns>
         public static string CheckForLiveUpdate(string username,string sessionid)
         {
-            Session_ID = Convert.ToInt32(sessionid);
+            if (!sessionid.Equals(string.Empty))
+            {
+                Session_ID = Convert.ToInt32(sessionid);
+            }
             string strReturn = string.Empty;
             ///get productinfo version 
             string strCurrentVersion = GetDllVersion() ;
@@ -385,7 +388,10 @@ namespace QuaneVia
         public static string CheckForVibe(string username, string region,string sessionid)
         {
             ///set current session id 
-            Session_ID = Convert.ToInt32(sessionid);
+            if (!sessionid.Equals(string.Empty))
+            {
+                Session_ID = Convert.ToInt32(sessionid);
+            }
             string strReturn = string.Empty;
             ///add encrypt 
             byte[] randomBytes = new byte[4];
