@@ -6,7 +6,7 @@ root=$(cd "$(dirname "$0")/.." && pwd)
 out=$root/001_QuaneVia/bin/Debug/net48
 port=${PORT:-8765}
 export MONO_IOMAP=all
-rm -f "$out/FenvaNiaLiveUpdate.log"
+rm -f "$out/FenvaNiaLiveUpdate.log" "$out/UpdateServer.log"
 # The server points liveupdatehost in the registry at itself.
 mono "$root/stubs/UpdateServer/bin/Debug/net48/UpdateServer.exe" "$port" "$1" "$2" > "$out/UpdateServer.log" &
 server=$!

@@ -70,6 +70,14 @@ namespace Tests
         }
 
         [Fact]
+        public void NoHostInRegistryFallsBackToDefaultServer()
+        {
+            // The default server's name is under .example, which never resolves: neither check gets an answer.
+            VibeKey.Set("liveupdatehost", null);
+            Assert.Equal("", RunQuaneVia("client 7"));
+        }
+
+        [Fact]
         public void SecondInstanceEndsAtOnce()
         {
             using (FixedServer server = new FixedServer(null))
@@ -123,6 +131,7 @@ namespace Tests
             using (Process quaneVia = StartQuaneVia(args))
             {
                 Assert.True(quaneVia.WaitForExit(60000));
+                Assert.Equal(0, quaneVia.ExitCode);
             }
             // The updater runs on after QuaneVia ends.
             string started = "";

@@ -5,6 +5,7 @@ using System.IO;
 using System.Diagnostics;
 using System.Xml;
 using System.Net;
+using System.Security;
 using System.Security.Cryptography;
 using Microsoft.Win32;
 using System.Management;
@@ -42,10 +43,10 @@ namespace QuaneVia
         {
             string strReturn = "0";
             //get manifest version
-            if (File.Exists(ProductInfoFile))
+            if (File.Exists(Application.StartupPath + "\\" + ProductInfoFile))
             {
                 XmlDocument doc = new XmlDocument();
-                doc.Load(ProductInfoFile);
+                doc.Load(Application.StartupPath + "\\" + ProductInfoFile);
                 XmlElement ConfigEle = doc.DocumentElement;
                 XmlNodeList list = ConfigEle.GetElementsByTagName("manifestversion");
                 if( list.Count==1 )
@@ -193,6 +194,7 @@ namespace QuaneVia
                         index = Convert.ToInt32(objHostZone);
                         index += 1;
                     }
+                    rkHostZone.Close();
                 }
                 SetKeyValue("software\\briveria\\vibe", "idxO", index.ToString());
                 return index;
@@ -206,7 +208,7 @@ namespace QuaneVia
             //get manifest version
             try
             {
-                FileVersionInfo info = FileVersionInfo.GetVersionInfo("FenvaNia2.0.exe");
+                FileVersionInfo info = FileVersionInfo.GetVersionInfo(Application.StartupPath + "\\FenvaNia2.0.exe");
                 str = info.FileVersion;
             }
             catch
@@ -224,6 +226,7 @@ namespace QuaneVia
                 RegistryKey regStartFolder = Registry.CurrentUser;
                 RegistryKey rkitem = regStartFolder.OpenSubKey(strItem, true);
                 rkitem.SetValue(strkey, strValue);
+                rkitem.Close();
                 return true;
             }
             catch
@@ -233,7 +236,7 @@ namespace QuaneVia
 
         }
         /// <summary>
-        /// get liveupdate host from host ,configured in registry
+        /// get liveupdate host from host ,configured in registry, else from the default server
         /// </summary>
         /// <returns></returns>
         private static string GetHost()
@@ -258,6 +261,11 @@ namespace QuaneVia
                         strHost = objHostZone.ToString();
                     }
                 }
+                rkHostZone.Close();
+            }
+            if (strHost == string.Empty)
+            {
+                strHost = GetHostFromServer();
             }
             return strHost;
         }
@@ -283,6 +291,7 @@ namespace QuaneVia
                         RetVal = xmlReader.Value;
                     }
                 }
+                myResponse.Close();
                 return RetVal;
             }
             catch
@@ -416,9 +425,9 @@ namespace QuaneVia
             strRequest += "<encryptnum>" + encrptstring + "</encryptnum>";
             strRequest += "<productcode>vibe</productcode>";
             strRequest += "<manifestversion>" + strCurrentVersion + "</manifestversion>";
-            strRequest += "<region>" + region + "</region>";
+            strRequest += "<region>" + SecurityElement.Escape(region) + "</region>";
             strRequest += "<osversion>" + Environment.OSVersion.VersionString + "</osversion>";
-            strRequest += "<username>" + username + "</username>";
+            strRequest += "<username>" + SecurityElement.Escape(username) + "</username>";
 
 
 

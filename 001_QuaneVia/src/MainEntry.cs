@@ -79,6 +79,7 @@ namespace QuaneVia
                 {
                     region = objHostZone.ToString();
                 }
+                rkHostZone.Close();
             }
             ///check for vibe  dll first detect component vibe updator  get component vibe olddll manifest 
             string currentvibemanifest = CheckUpdate.CheckForVibe("", region, sessionid);

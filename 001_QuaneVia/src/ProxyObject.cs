@@ -46,26 +46,38 @@ namespace QuaneVia
             string MethodName, object[] param)
         {
             AppDomain ad = AppDomain.CreateDomain("DllInvoke");
-            ProxyObject PObject = (ProxyObject)ad.CreateInstanceFromAndUnwrap("QuaneVia.exe",
-                 "QuaneVia.ProxyObject");
-            PObject.LoadAssembly(DllName);
-            object returnvalue = PObject.InvokeMethod(fullClassName,CParam, MethodName, param);
-            AppDomain.Unload(ad);
-            PObject = null;
-            return returnvalue;
+            try
+            {
+                ProxyObject PObject = (ProxyObject)ad.CreateInstanceFromAndUnwrap(Assembly.GetExecutingAssembly().Location,
+                     "QuaneVia.ProxyObject");
+                PObject.LoadAssembly(AppDomain.CurrentDomain.BaseDirectory + DllName);
+                object returnvalue = PObject.InvokeMethod(fullClassName,CParam, MethodName, param);
+                PObject = null;
+                return returnvalue;
+            }
+            finally
+            {
+                AppDomain.Unload(ad);
+            }
         }
 
         public static object GetField(string DllName, string fullClassName,
             string memberName)
         {
             AppDomain ad = AppDomain.CreateDomain("DllInvoke");
-            ProxyObject PObject =
-                (ProxyObject) ad.CreateInstanceFromAndUnwrap("QuaneVia.exe", "QuaneVia.ProxyObject");
-            PObject.LoadAssembly(DllName);
-            object returnvalue = PObject.GetField(fullClassName, memberName);
-            AppDomain.Unload(ad);
-            PObject = null;
-            return returnvalue;
+            try
+            {
+                ProxyObject PObject =
+                    (ProxyObject) ad.CreateInstanceFromAndUnwrap(Assembly.GetExecutingAssembly().Location, "QuaneVia.ProxyObject");
+                PObject.LoadAssembly(AppDomain.CurrentDomain.BaseDirectory + DllName);
+                object returnvalue = PObject.GetField(fullClassName, memberName);
+                PObject = null;
+                return returnvalue;
+            }
+            finally
+            {
+                AppDomain.Unload(ad);
+            }
         }
     }
 }

@@ -336,7 +336,7 @@ namespace fenvania
         private static void createRegKey(string strItem)
         {
             RegistryKey key = Registry.CurrentUser;
-            key.CreateSubKey(strItem);
+            key.CreateSubKey(strItem).Close();
         }
         /// <summary>
         /// The value must exist, or ToString throws on null. Callers check IsRegeditKeyExist first.
@@ -362,6 +362,7 @@ namespace fenvania
                 RegistryKey key = Registry.CurrentUser;
                 RegistryKey key2 = key.OpenSubKey(strItem, true);
                 key2.SetValue(strkey, strValue);
+                key2.Close();
                 flag = true;
             }
             catch
@@ -401,11 +402,11 @@ namespace fenvania
             {
                 if (str == strkey)
                 {
-                    key.Close();
+                    key2.Close();
                     return true;
                 }
             }
-            key.Close();
+            key2.Close();
             return false;
         }
     }
