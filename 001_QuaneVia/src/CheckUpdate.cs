@@ -43,10 +43,11 @@ namespace QuaneVia
         {
             string strReturn = "0";
             //get manifest version
-            if (File.Exists(Application.StartupPath + "\\" + ProductInfoFile))
+            string productinfopathname = Application.StartupPath + "\\" + ProductInfoFile;
+            if (File.Exists(productinfopathname))
             {
                 XmlDocument doc = new XmlDocument();
-                doc.Load(Application.StartupPath + "\\" + ProductInfoFile);
+                doc.Load(productinfopathname);
                 XmlElement ConfigEle = doc.DocumentElement;
                 XmlNodeList list = ConfigEle.GetElementsByTagName("manifestversion");
                 if( list.Count==1 )
