@@ -3,7 +3,7 @@
 #   bash stubs/start.sh <latest updater version> <latest vibe version> [QuaneVia's arguments]
 set -eu
 root=$(cd "$(dirname "$0")/.." && pwd)
-out=$root/001_QuaneVia/bin/Debug/net48
+out=$root/QuaneVia/bin/Debug/net48
 port=${PORT:-8765}
 export MONO_IOMAP=all
 rm -f "$out/FenvaNiaLiveUpdate.log" "$out/UpdateServer.log"

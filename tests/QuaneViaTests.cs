@@ -15,7 +15,7 @@ namespace Tests
     public class QuaneViaTests
     {
         private static readonly string Folder = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-            "../../../../001_QuaneVia/bin/Debug/net48"));
+            "../../../../QuaneVia/bin/Debug/net48"));
         private static readonly string UpdaterLog = Path.Combine(Folder, "FenvaNiaLiveUpdate.log");
 
         [Theory]
