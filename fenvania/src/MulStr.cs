@@ -24,31 +24,30 @@ namespace fenvania
         /// </summary>
         public static string GetEULAPath()
         {
-            string item;
-            string str2 = GetLanguageID();
+            string path;
+            string languageID = GetLanguageID();
             string dataPath = GetDataPath();
             // This step drops the executable name but keeps the trailing separator, e.g.
             // "C:\App\x.exe" becomes "C:\App\".
             dataPath = dataPath.Substring(0, dataPath.LastIndexOf("\\"));
             dataPath = dataPath + "\\";
-            string str4 = "";
             try
             {
-                if (!File.Exists(dataPath + "EULA\\" + str2 + ".rtf"))
+                if (!File.Exists(dataPath + "EULA\\" + languageID + ".rtf"))
                 {
                     if (!File.Exists(dataPath + "EULA\\0409.rtf"))
                     {
-                        return str4;
+                        return "";
                     }
                     return (dataPath + "EULA\\0409.rtf");
                 }
-                item = dataPath + "EULA\\" + str2 + ".rtf";
+                path = dataPath + "EULA\\" + languageID + ".rtf";
             }
             catch
             {
-                item = str4;
+                path = "";
             }
-            return item;
+            return path;
         }
         /// <summary>
         /// This works like GetEULAPath() but takes the language id from the caller instead of the
@@ -56,29 +55,27 @@ namespace fenvania
         /// </summary>
         public static string GetEULAPath(string LagId)
         {
-            string item;
-            string str2 = LagId;
+            string path;
             string dataPath = GetDataPath();
             dataPath = dataPath.Substring(0, dataPath.LastIndexOf("\\"));
             dataPath = dataPath + "\\";
-            string str4 = "";
             try
             {
-                if (!File.Exists(dataPath + "EULA\\" + str2 + ".rtf"))
+                if (!File.Exists(dataPath + "EULA\\" + LagId + ".rtf"))
                 {
                     if (!File.Exists(dataPath + "EULA\\0409.rtf"))
                     {
-                        return str4;
+                        return "";
                     }
                     return (dataPath + "EULA\\0409.rtf");
                 }
-                item = dataPath + "EULA\\" + str2 + ".rtf";
+                path = dataPath + "EULA\\" + LagId + ".rtf";
             }
             catch
             {
-                item = str4;
+                path = "";
             }
-            return item;
+            return path;
         }
 
         private static void initRssDoc(ref XmlDocument rssDoc,string path)
@@ -107,9 +104,8 @@ namespace fenvania
                     // When neither file exists, the locale is still recorded as English.
                     if (!File.Exists(dataPath + "MulStr\\0409.xml"))
                     {
-                        string lcid2 = "en_US";
                         createRegKey("software\\BRIVERIA\\Vibe");
-                        SetKeyValue("software\\BRIVERIA\\Vibe", "locale", lcid2);
+                        SetKeyValue("software\\BRIVERIA\\Vibe", "locale", "en_US");
                         return innerText;
                     }
                     // This document is cached in the 0409 slot only. The language-specific slot
@@ -123,9 +119,8 @@ namespace fenvania
                     // catch below then returns "", and in that case the locale registry value is
                     // not written.
                     innerText = rss0409Doc.SelectSingleNode("FenvaNia_MulLang/" + StrId).InnerText;
-                    string lcid3 = "en_US";
                     createRegKey("software\\BRIVERIA\\Vibe");
-                    SetKeyValue("software\\BRIVERIA\\Vibe", "locale", lcid3);
+                    SetKeyValue("software\\BRIVERIA\\Vibe", "locale", "en_US");
                     return innerText;
                 }
                 else
@@ -152,14 +147,13 @@ namespace fenvania
 
         public static string GetStrByLagId(string StrId,string LagId)
         {
-            string languageID = LagId;
             string dataPath = GetDataPath();
             dataPath = dataPath.Substring(0, dataPath.LastIndexOf("\\"));
             dataPath = dataPath + "\\";
             string innerText = "";
             try
             {
-                if (!File.Exists(dataPath + "MulStr\\" + languageID + ".xml"))
+                if (!File.Exists(dataPath + "MulStr\\" + LagId + ".xml"))
                 {
                     if (!File.Exists(dataPath + "MulStr\\0409.xml"))
                     {
@@ -167,16 +161,16 @@ namespace fenvania
                     }
                     // Unlike GetStr, this loads the file anew on every call and never touches the
                     // cached documents or the locale value.
-                    XmlDocument document2 = new XmlDocument();
-                    document2.XmlResolver = null;
-                    document2.Load(dataPath + "MulStr\\" + "0409" + ".xml");
-                    innerText = document2.SelectSingleNode("FenvaNia_MulLang/" + StrId).InnerText;
+                    XmlDocument document = new XmlDocument();
+                    document.XmlResolver = null;
+                    document.Load(dataPath + "MulStr\\0409.xml");
+                    innerText = document.SelectSingleNode("FenvaNia_MulLang/" + StrId).InnerText;
                 }
                 else
                 {
                     XmlDocument document = new XmlDocument();
                     document.XmlResolver = null;
-                    document.Load(dataPath + "MulStr\\" + languageID + ".xml");
+                    document.Load(dataPath + "MulStr\\" + LagId + ".xml");
                     innerText = document.SelectSingleNode("FenvaNia_MulLang/" + StrId).InnerText;
                 }
             }
@@ -191,13 +185,12 @@ namespace fenvania
         /// </summary>
         public static string ReadKeyFromReg(string strItem, string strkey)
         {
-            string str = "";
             createRegKey(strItem);
             if (IsRegeditKeyExist(strItem, strkey))
             {
                 return getItemValue(strItem, strkey);
             }
-            return str;
+            return "";
         }
         /// <summary>
         /// A non-empty "testlcid" registry value overrides the system UI language. Either way the
@@ -205,15 +198,15 @@ namespace fenvania
         /// </summary>
         public static string GetLanguageID()
         {
-            string str;
+            string languageID;
             try
             {
                  string strItem = @"software\BRIVERIA\Vibe";
                 string strkey = "testlcid";
-                string str4 = ReadKeyFromReg(strItem, strkey);
-                if (str4 != "")
+                string testlcid = ReadKeyFromReg(strItem, strkey);
+                if (testlcid != "")
                 {
-                    str = str4;
+                    languageID = testlcid;
                 }
                 else
                 {
@@ -221,31 +214,31 @@ namespace fenvania
                     // "X" formats the UI language id as uppercase hex, e.g. 0x409 gives "409". The
                     // padding below makes it "0409" to match the four-digit file names, and longer
                     // results keep only their last four digits.
-                    str = string.Format("{0:X000}", systemDefaultUILanguage);
-                    if (str.Length == 3)
+                    languageID = string.Format("{0:X000}", systemDefaultUILanguage);
+                    if (languageID.Length == 3)
                     {
-                        str = "0" + str;
+                        languageID = "0" + languageID;
                     }
-                    else if (str.Length > 4)
+                    else if (languageID.Length > 4)
                     {
-                        str = str.Remove(0, str.Length - 4);
+                        languageID = languageID.Remove(0, languageID.Length - 4);
                     }
                 }
             }
             catch
             {
-                uint num2 = GetSystemDefaultUILanguage();
-                str = string.Format("{0:X000}", num2);
-                if (str.Length == 3)
+                uint systemDefaultUILanguage = GetSystemDefaultUILanguage();
+                languageID = string.Format("{0:X000}", systemDefaultUILanguage);
+                if (languageID.Length == 3)
                 {
-                    str = "0" + str;
+                    languageID = "0" + languageID;
                 }
-                else if (str.Length > 4)
+                else if (languageID.Length > 4)
                 {
-                    str = str.Remove(0, str.Length - 4);
+                    languageID = languageID.Remove(0, languageID.Length - 4);
                 }
             }
-            return str;
+            return languageID;
         }
 
         /// <summary>
@@ -254,28 +247,27 @@ namespace fenvania
         /// </summary>
         public static string GetLicenseAgreementPath()
         {
-            string item;
-            string str2 = GetLanguageID();
+            string path;
+            string languageID = GetLanguageID();
             string dataPath = GetDataPath();
             dataPath = dataPath.Substring(0, dataPath.LastIndexOf("\\")) + "\\";
-            string str4 = "";
             try
             {
-                if (!File.Exists(dataPath + "EULA\\License Agreement\\" + str2 + ".rtf"))
+                if (!File.Exists(dataPath + "EULA\\License Agreement\\" + languageID + ".rtf"))
                 {
                     if (!File.Exists(dataPath + "EULA\\License Agreement\\0409.rtf"))
                     {
-                        return str4;
+                        return "";
                     }
                     return (dataPath + "EULA\\License Agreement\\0409.rtf");
                 }
-                item = dataPath + "EULA\\License Agreement\\" + str2 + ".rtf";
+                path = dataPath + "EULA\\License Agreement\\" + languageID + ".rtf";
             }
             catch
             {
-                item = str4;
+                path = "";
             }
-            return item;
+            return path;
         }
         /// <summary>
         /// This returns the full path of the program executable, not a folder. Callers strip
@@ -325,11 +317,11 @@ namespace fenvania
         /// </summary>
         private static string GetTrueStrPath(string path)
         {
-            int num = path.LastIndexOf(@"\");
-            string str = path.Substring(num + 1);
-            if (str.ToLower() == "briveria vibe")
+            int lastSeparator = path.LastIndexOf(@"\");
+            string folderName = path.Substring(lastSeparator + 1);
+            if (folderName.ToLower() == "briveria vibe")
             {
-                path = path.Substring(0, num + 1) + "FenvaNia";
+                path = path.Substring(0, lastSeparator + 1) + "FenvaNia";
             }
             return path;
         }    
@@ -343,12 +335,11 @@ namespace fenvania
         /// </summary>
         private static string getItemValue(string strItem, string strkey)
         {
-            string str = "";
             RegistryKey key = Registry.CurrentUser;
-            RegistryKey key2 = key.OpenSubKey(strItem);
-            str = key2.GetValue(strkey).ToString();
-            key2.Close();
-            return str;
+            RegistryKey subKey = key.OpenSubKey(strItem);
+            string value = subKey.GetValue(strkey).ToString();
+            subKey.Close();
+            return value;
         }
         /// <summary>
         /// This returns false instead of throwing when the key is missing or cannot be written.
@@ -356,27 +347,25 @@ namespace fenvania
         /// </summary>
         private static bool SetKeyValue(string strItem, string strkey, string strValue)
         {
-            bool flag;
             try
             {
                 RegistryKey key = Registry.CurrentUser;
-                RegistryKey key2 = key.OpenSubKey(strItem, true);
-                key2.SetValue(strkey, strValue);
-                key2.Close();
-                flag = true;
+                RegistryKey subKey = key.OpenSubKey(strItem, true);
+                subKey.SetValue(strkey, strValue);
+                subKey.Close();
+                return true;
             }
             catch
             {
-                flag = false;
+                return false;
             }
-            return flag;
         }
         private static bool IsRegeditItemExist(string strkeyname, string stritem)
         {
             string[] subKeyNames;
             RegistryKey key = Registry.CurrentUser;
-            RegistryKey key2 = key.OpenSubKey(strkeyname);
-            subKeyNames = key2.GetSubKeyNames();
+            RegistryKey subKey = key.OpenSubKey(strkeyname);
+            subKeyNames = subKey.GetSubKeyNames();
             foreach (string str in subKeyNames)
             {
                 if (str == stritem)
@@ -389,24 +378,24 @@ namespace fenvania
             return false;
         }
         /// <summary>
-        /// Value names are compared case-sensitively with ==. The key must already exist, or key2
+        /// Value names are compared case-sensitively with ==. The key must already exist, or subKey
         /// is null and GetValueNames throws.
         /// </summary>
         private static bool IsRegeditKeyExist(string strItem, string strkey)
         {
             string[] valueNames;
             RegistryKey key = Registry.CurrentUser;
-            RegistryKey key2 = key.OpenSubKey(strItem);
-            valueNames = key2.GetValueNames();
+            RegistryKey subKey = key.OpenSubKey(strItem);
+            valueNames = subKey.GetValueNames();
             foreach (string str in valueNames)
             {
                 if (str == strkey)
                 {
-                    key2.Close();
+                    subKey.Close();
                     return true;
                 }
             }
-            key2.Close();
+            subKey.Close();
             return false;
         }
     }
