@@ -86,7 +86,7 @@ namespace QuaneVia
 
         }
 
-        private static string set_HttpWebRequestWithHead(string url, string request)
+        private static string SendRequestWithHead(string url, string request)
         {
             DeviceUUID = GetDeviceUUID();
             index_Operation = GetIndexOperation();
@@ -339,7 +339,7 @@ namespace QuaneVia
 
             ///new function to encapsulate , add http header operation
             ///send http post request 
-            string strResponse = set_HttpWebRequestWithHead(strUrl, strRequest);
+            string strResponse = SendRequestWithHead(strUrl, strRequest);
             ///analysis  manifest
             try
             {
@@ -435,7 +435,7 @@ namespace QuaneVia
             strRequest += "</manifestrequest>";
             ///new function to encapsulate , add http header operation
             ///send http post request 
-            string strResponse = set_HttpWebRequestWithHead(strUrl, strRequest);
+            string strResponse = SendRequestWithHead(strUrl, strRequest);
 
             ///analysis  manifest
             try
