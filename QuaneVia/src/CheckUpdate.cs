@@ -184,8 +184,7 @@ namespace QuaneVia
             lock (privateObjectLock)//multithread safe
             {
                 int index = 1;
-                RegistryKey regStartFolder = Registry.CurrentUser;
-                RegistryKey rkHostZone = regStartFolder.OpenSubKey("software\\briveria\\vibe",false);
+                RegistryKey rkHostZone = Registry.CurrentUser.OpenSubKey("software\\briveria\\vibe",false);
                 /// fetch index operation 
                 if (rkHostZone != null)
                 {
@@ -224,8 +223,7 @@ namespace QuaneVia
         {
             try
             {
-                RegistryKey regStartFolder = Registry.CurrentUser;
-                RegistryKey rkitem = regStartFolder.OpenSubKey(strItem, true);
+                RegistryKey rkitem = Registry.CurrentUser.OpenSubKey(strItem, true);
                 rkitem.SetValue(strkey, strValue);
                 rkitem.Close();
                 return true;
@@ -244,9 +242,8 @@ namespace QuaneVia
         {
             string strHost = string.Empty;
             ///first read region from registry
-            RegistryKey regStartFolder = Registry.CurrentUser;
             ///frist check for host adress
-            RegistryKey rkHostZone = regStartFolder.OpenSubKey("software\\briveria\\vibe",false);
+            RegistryKey rkHostZone = Registry.CurrentUser.OpenSubKey("software\\briveria\\vibe",false);
             if (rkHostZone != null)
             {
                 object objHostZone = rkHostZone.GetValue("liveupdatehost");

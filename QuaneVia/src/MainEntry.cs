@@ -68,8 +68,7 @@ namespace QuaneVia
             ///we not detect need liveupdate , next detect component updator
             ///first to set default region is TW  detech update manifest
             string region = "TW";
-            RegistryKey regStartFolder = Registry.CurrentUser;
-            RegistryKey rkHostZone = regStartFolder.OpenSubKey("software\\briveria\\vibe",false);
+            RegistryKey rkHostZone = Registry.CurrentUser.OpenSubKey("software\\briveria\\vibe",false);
             /// fetch region for vibe
             object objHostZone;
             if (rkHostZone != null)
